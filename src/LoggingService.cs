@@ -82,12 +82,11 @@ namespace TabletDirector.Printer
         }
 
         /// <summary>
-        /// The args are accepted but never applied, so Info("Printing {0}", name) logs the literal
-        /// placeholder and drops the name.
+        /// The args fill the message's placeholders, so Info("Printing {0}", name) logs the name.
         /// </summary>
         private void Log(LogLevel logLevel, string message, params object[] args)
         {
-            var theEvent = new LogEventInfo(logLevel, _logger.Name, string.Format("Message: {0}", message));
+            var theEvent = new LogEventInfo(logLevel, _logger.Name, null, "Message: " + message, args);
             _logger.Log(typeof(LoggingService), theEvent);
         }
     }
