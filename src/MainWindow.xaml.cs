@@ -192,7 +192,8 @@ namespace TabletDirector.Printer
             {
                 _logger.Info("Getting Print Jobs");
                 // Jobs come from the service for this printer only. A job with empty DocumentData
-                // is skipped and never reported.
+                // is skipped and never reported, so a batch of only such jobs ends the checks for
+                // more.
                 var messages = _client.GetPrintJobs(_printer);
 
                 if (messages.Count > 0)
@@ -222,7 +223,8 @@ namespace TabletDirector.Printer
 
                     _logger.Info("Done Getting Print Jobs");
                     //check for more
-                    GetPrintJobs();
+                    if (messages.Any(m => !string.IsNullOrEmpty(m.DocumentData)))
+                        GetPrintJobs();
                 }
             }
             catch (Exception ex)
