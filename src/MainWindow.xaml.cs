@@ -37,10 +37,10 @@ namespace TabletDirector.Printer
         private readonly string _printer;
         private readonly TabletDirectorClient _client;
         /// <summary>
-        /// Guards against overlapping polls when a fetch takes longer than the timer interval. It
-        /// is a plain flag, not a lock.
+        /// Guards against overlapping polls when a fetch takes longer than the timer interval: 1
+        /// while a poll runs, tested and set in one atomic step.
         /// </summary>
-        private bool polling;
+        private int polling;
         private readonly LoggingService _logger;
 
         public MainWindow()
@@ -117,7 +117,7 @@ namespace TabletDirector.Printer
                     };
                 _downloadTimer.Elapsed += _downloadTimer_Elapsed;
                 _downloadTimer.Start();
-                polling = false;
+                polling = 0;
 
                 // This sweep runs every 30 minutes. It removes entries whose PrintedDateTime is at
                 // least 1 minute old, so a printed job stays listed for between 1 and about 31
@@ -149,9 +149,10 @@ namespace TabletDirector.Printer
             try
             {
                 // The list is copied with ToList before any removal, so removing items does not
-                // change the sequence being enumerated.
-                var jobs = PrintedJobs.Where(p => p.PrintedDateTime <= DateTime.Now.Subtract(new TimeSpan(0, 1, 0)))
-                    .ToList();
+                // change the sequence being enumerated. It is copied on the dispatcher thread,
+                // where prints add to it.
+                var jobs = Dispatcher.Invoke(() => PrintedJobs.Where(p => p.PrintedDateTime <= DateTime.Now.Subtract(new TimeSpan(0, 1, 0)))
+                    .ToList());
 
                 foreach (var printJob in jobs)
                     try
@@ -166,19 +167,23 @@ namespace TabletDirector.Printer
                     }
 
                 // Jobs in PrintJobs that were never printed keep a default PrintedDateTime, which
-                // is earlier than any cutoff. They are removed here too.
-                jobs = PrintJobs.Where(p => p.PrintedDateTime <= DateTime.Now.Subtract(new TimeSpan(0, 1, 0)))
-                    .ToList();
+                // is earlier than any cutoff. They are removed here too. The download timer adds
+                // to PrintJobs on its own thread, so both hold its lock.
+                lock (PrintJobs)
+                {
+                    jobs = PrintJobs.Where(p => p.PrintedDateTime <= DateTime.Now.Subtract(new TimeSpan(0, 1, 0)))
+                        .ToList();
 
-                foreach (var printJob in jobs)
-                    try
-                    {
-                        Dispatcher.Invoke(delegate { PrintJobs.Remove(printJob); });
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.ErrorException("Error remove job from list", ex);
-                    }
+                    foreach (var printJob in jobs)
+                        try
+                        {
+                            Dispatcher.Invoke(delegate { PrintJobs.Remove(printJob); });
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.ErrorException("Error remove job from list", ex);
+                        }
+                }
             }
             catch (Exception ex)
             {
@@ -202,19 +207,20 @@ namespace TabletDirector.Printer
                         try
                         {
                             //check by id to make sure we don't have duplicates in the queue
-                            if (!string.IsNullOrEmpty(printJob.DocumentData))
-                                if (PrintJobs.Any(p => p.Id == printJob.Id))
-                                {
-                                    // Remove then Add raises a second Add event, so a job already
-                                    // held with the same Id is printed again.
-                                    var j = PrintJobs.FirstOrDefault(p => p.Id == printJob.Id);
-                                    PrintJobs.Remove(j);
-                                    PrintJobs.Add(printJob);
-                                }
-                                else
-                                {
-                                    PrintJobs.Add(printJob);
-                                }
+                            lock (PrintJobs)
+                                if (!string.IsNullOrEmpty(printJob.DocumentData))
+                                    if (PrintJobs.Any(p => p.Id == printJob.Id))
+                                    {
+                                        // Remove then Add raises a second Add event, so a job already
+                                        // held with the same Id is printed again.
+                                        var j = PrintJobs.FirstOrDefault(p => p.Id == printJob.Id);
+                                        PrintJobs.Remove(j);
+                                        PrintJobs.Add(printJob);
+                                    }
+                                    else
+                                    {
+                                        PrintJobs.Add(printJob);
+                                    }
                         }
                         catch (Exception ex)
                         {
@@ -238,14 +244,13 @@ namespace TabletDirector.Printer
             try
             {
                 _logger.Info("Timer Event Fired - Running Getting Print Jobs");
-                // This check and the set below are not atomic, so two Elapsed events that fire
-                // close together can both start a poll.
-                if (!polling)
+                // The check and the set are one atomic step, so of two Elapsed events that fire
+                // close together only one starts a poll.
+                if (System.Threading.Interlocked.Exchange(ref polling, 1) == 0)
                 {
                     _logger.Info("Polling Started");
-                    polling = true;
                     GetPrintJobs();
-                    polling = false;
+                    polling = 0;
                     _logger.Info("Polling Done");
                 }
             }
