@@ -65,6 +65,7 @@ namespace TabletDirector.Printer
 
                 notification.BalloonTipText = $"Tablet Director - Printer Queue - {_printer}";
                 notification.Visible = true;
+                Application.Current.Exit += (sender, args) => notification.Dispose();
                 notification.DoubleClick += Notification_DoubleClick;
                 var menu = new System.Windows.Forms.ContextMenu();
                 pdfPrinting = new PdfPrinting();
@@ -135,9 +136,10 @@ namespace TabletDirector.Printer
             }
             catch (Exception ex)
             {
-                // Setup errors are only logged, so the window can open with some timers or the
-                // client never created.
-                _logger.ErrorException("Error starting print agent", ex);
+                // A setup error leaves the agent without its timers or client, so it is logged, when
+                // the logger exists, and the application shuts down.
+                _logger?.ErrorException("Error starting print agent", ex);
+                Application.Current.Shutdown();
             }
         }
 
