@@ -291,46 +291,39 @@ namespace TabletDirector.Printer
                                 pdfPrinting.Print(bytes, printJob.Printer, false);
                                 break;
                             case DocumentType.Html:
-                                var paperSize = printJob.PaperSize;
                                 pdfPrinting.Print(
                                     docUtilities.ConvertHtmlToPdfByteArray(
-                                        Encoding.UTF8.GetString(bytes), paperSize), printJob.Printer, false);
+                                        Encoding.UTF8.GetString(bytes), printJob.PaperSize), printJob.Printer, false);
                                 break;
                             case DocumentType.Image:
-                                var paperSize2 = printJob.PaperSize;
                                 pdfPrinting.Print(
                                     docUtilities.ConvertImageToPdf(
-                                        bytes, paperSize2), printJob.Printer, false);
+                                        bytes, printJob.PaperSize), printJob.Printer, false);
                                 break;
                             case DocumentType.ImageHorizontal:
-                                var paperSize3 = printJob.PaperSize;
                                 pdfPrinting.Print(
                                     docUtilities.ConvertImageToPdf(
-                                        bytes, paperSize3), printJob.Printer, false);
+                                        bytes, printJob.PaperSize), printJob.Printer, false);
                                 break;
                             case DocumentType.JPG:
-                                var paperSize4 = printJob.PaperSize;
                                 pdfPrinting.Print(
                                     docUtilities.ConvertImageToPdf(
-                                        bytes, paperSize4), printJob.Printer, false);
+                                        bytes, printJob.PaperSize), printJob.Printer, false);
                                 break;
                             case DocumentType.JPGHorizontal:
-                                var paperSize5 = printJob.PaperSize;
                                 pdfPrinting.Print(
                                     docUtilities.ConvertImageToPdf(
-                                        bytes, paperSize5), printJob.Printer, false);
+                                        bytes, printJob.PaperSize), printJob.Printer, false);
                                 break;
                             case DocumentType.Tiff:
-                                var paperSize6 = printJob.PaperSize;
                                 pdfPrinting.Print(
                                     docUtilities.ConvertTiffToPdf(
-                                        bytes, paperSize6), printJob.Printer, false);
+                                        bytes, printJob.PaperSize), printJob.Printer, false);
                                 break;
                             case DocumentType.TiffHorizontal:
-                                var paperSize7 = printJob.PaperSize;
                                 pdfPrinting.Print(
                                     docUtilities.ConvertTiffToPdf(
-                                        bytes, paperSize7), printJob.Printer, false);
+                                        bytes, printJob.PaperSize), printJob.Printer, false);
                                 break;
                             case DocumentType.PDFLabel:
                                 // PDFLabel and unknown types use the two-argument Print overload,
