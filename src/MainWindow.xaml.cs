@@ -70,10 +70,10 @@ namespace TabletDirector.Printer
                 var menu = new System.Windows.Forms.ContextMenu();
                 pdfPrinting = new PdfPrinting();
                 docUtilities = new DocumentUtilities();
-                var showx = new System.Windows.Forms.MenuItem();
-                showx.Text = "Show";
-                showx.Click += MenuItem_Click;
-                menu.MenuItems.Add(showx);
+                var show = new System.Windows.Forms.MenuItem();
+                show.Text = "Show";
+                show.Click += MenuItem_Click;
+                menu.MenuItems.Add(show);
                 var exit = new System.Windows.Forms.MenuItem();
                 exit.Text = "Exit";
                 exit.Click += ExitMenuItem_Click;
@@ -132,7 +132,7 @@ namespace TabletDirector.Printer
                 _downloadRemoveTimer.Start();
 
                 _logger.Info($"Polling every {_downloadTimer.Interval}");
-                _logger.Info($"Startup done");
+                _logger.Info("Startup done");
             }
             catch (Exception ex)
             {
@@ -215,8 +215,7 @@ namespace TabletDirector.Printer
                                     {
                                         // Remove then Add raises a second Add event, so a job already
                                         // held with the same Id is printed again.
-                                        var j = PrintJobs.FirstOrDefault(p => p.Id == printJob.Id);
-                                        PrintJobs.Remove(j);
+                                        PrintJobs.Remove(PrintJobs.FirstOrDefault(p => p.Id == printJob.Id));
                                         PrintJobs.Add(printJob);
                                     }
                                     else
